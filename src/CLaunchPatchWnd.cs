@@ -3,8 +3,8 @@ using System.Collections;
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using FB.Net;
 using PRIBETRO.Engine;
+using static PRIBETRO.Engine.PatchMgr;
 using UnityEngine.UI;
 using LitJson;
 
@@ -36,6 +36,7 @@ public class CLaunchPatchWnd : MonoBehaviour
 
 	void Start () {
 		LocalStringInternal.Init (languageInternal);
+		StartLaunch();
 	}
 
     void OnEnable()
@@ -150,7 +151,7 @@ public class CLaunchPatchWnd : MonoBehaviour
                     SetPatchMessage(LocalStringInternal.GetString("LaunchText32"));
                     SetProgress(0);
                     break;
-                case EnumPatchStatus.ExtractorOBB:
+                case EnumPatchStatus.DecompressOBB:
                     progress = PatchMgr.Inst.ExtratoringDetailNum <= 0 ? 1 : PatchMgr.Inst.HasExtratoringDetailNum * 1f / PatchMgr.Inst.ExtratoringDetailNum;
                     SetPatchMessage(string.Format(LocalStringInternal.GetString("LaunchText33"), PatchMgr.Inst.HasExtratoringDetailNum, PatchMgr.Inst.ExtratoringDetailNum));
                     SetProgress(0.1f + progress * 0.9f);
@@ -306,12 +307,12 @@ public class CLaunchPatchWnd : MonoBehaviour
             StopCoroutine(m_TryDownLoadCoroutine);
             m_TryDownLoadCoroutine = null;
         }
-        StartCoroutine(TryDownloadNewVersionCoroutine());
+        m_TryDownLoadCoroutine = StartCoroutine(TryDownloadNewVersionCoroutine());
     }
     
     IEnumerator TryDownloadNewVersionCoroutine()
     {
-    	string url = String.Format(PUBLIC_NEW_VERSION_URL_TEMPLATE, PatchMgr.Inst.GetChannelName());
+    	string url = String.Format(PatchMgr.Inst.GetBuildConfigWithDefaultValue("package_url", PUBLIC_NEW_VERSION_URL_TEMPLATE), PatchMgr.Inst.GetChannelName());
     	WWW www = new WWW(url);
     	yield return www;
     	yield return null;
@@ -320,7 +321,7 @@ public class CLaunchPatchWnd : MonoBehaviour
     	if (!succeeded)
     	{
     		//backup download
-    		url = String.Format(BACKUP_PUBLIC_NEW_VERSION_URL_TEMPLATE, PatchMgr.Inst.GetChannelName());
+    		url = String.Format(PatchMgr.Inst.GetBuildConfigWithDefaultValue("package_backup_url", BACKUP_PUBLIC_NEW_VERSION_URL_TEMPLATE), PatchMgr.Inst.GetChannelName());
     		www = new WWW(url);
 	    	yield return www;
 	    	yield return null;

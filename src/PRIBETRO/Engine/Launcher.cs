@@ -5,8 +5,6 @@ using System.Text;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
-using FB.Net;
-using FB.Log;
 using OutGame;
 
 namespace PRIBETRO.Engine
@@ -94,7 +92,7 @@ public class Launcher
             {
                 launchCode = 4;
 
-                m_WWW = new UnityEngine.WWW(PluginCommonInfo.WWW_PREFIX + Application.streamingAssetsPath + "/" + GAMELAUNCHER_BUNDLE_NAME);
+                m_WWW = new UnityEngine.WWW(L10.Engine.CSplash.WWW_PREFIX + Application.streamingAssetsPath + "/" + GAMELAUNCHER_BUNDLE_NAME);
                 yield return m_WWW;
 
                 yield return null;

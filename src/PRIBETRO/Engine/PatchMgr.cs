@@ -53,7 +53,9 @@ namespace PRIBETRO.Engine
 			FailedPatchListVersionError,
 			NeedRelaunch,
 			FailedSDPermission,
-			FailedOBBExtract
+			FailedOBBExtract,
+			FailedParsePatchList,
+			FailedUnknown
 		}
 
 		public enum EnumCopySyncLoadFileStatus
@@ -455,6 +457,8 @@ namespace PRIBETRO.Engine
                 if (mainPath != null)
 				{
                     Debug.Log("CheckObbStatus 8");
+                    this.Status = EnumPatchStatus.DecompressOBB;
+                    yield return obj.StartCoroutine(this.DecompressFileFromZip(mainPath, this.LOCAL_PATCH_DIR));
                     this.Status = EnumPatchStatus.CheckOBBFinish;
 				}
 				else
@@ -803,7 +807,7 @@ namespace PRIBETRO.Engine
 
 		private IEnumerator LoadLocalChecksumFile(MonoBehaviour obj)
 		{
-			string url = PluginCommonInfo.WWW_PREFIX + Application.streamingAssetsPath + "/assets/" + this.CHECKSUM_BUNDLE_NAME;
+			string url = L10.Engine.CSplash.WWW_PREFIX + Application.streamingAssetsPath + "/assets/" + this.CHECKSUM_BUNDLE_NAME;
 			yield return obj.StartCoroutine(this.LoadChecksumAssetFromURL(url, delegate(Dictionary<string, CheckSumData> dict, PackageMetaInfo _)
 			{
 				this.m_LocalChecksumInfo = dict;
@@ -1195,6 +1199,7 @@ namespace PRIBETRO.Engine
 			this.SetPatching();
 			this.m_DownloadedSize = 0;
 			Dictionary<string, CheckSumData> newPatchList = new Dictionary<string, CheckSumData>();
+			this.UpdatePatchedCheckSumFile(newPatchList);
             foreach (KeyValuePair<string, CheckSumData> current in this.m_NeedDownloadPackage2FileInfo)
 			{
 				if (current.Value.filename.Contains(" "))
@@ -1528,7 +1533,7 @@ namespace PRIBETRO.Engine
 			return string.Empty;
 		}
 
-		private string GetBuildConfigWithDefaultValue(string key, string val)
+		public string GetBuildConfigWithDefaultValue(string key, string val)
 		{
 			string res = this.GetBuildConfig(key);
 			return string.IsNullOrEmpty(res) ? val : res;
@@ -1553,7 +1558,7 @@ namespace PRIBETRO.Engine
 			}
 			if (!loaded)
 			{
-				WWW www = new WWW(PluginCommonInfo.WWW_PREFIX + Application.streamingAssetsPath + "/build_config.txt");
+				WWW www = new WWW(L10.Engine.CSplash.WWW_PREFIX + Application.streamingAssetsPath + "/build_config.txt");
 				yield return www;
 				if (!string.IsNullOrEmpty(www.error))
 				{
