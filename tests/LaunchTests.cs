@@ -100,12 +100,17 @@ public class LaunchTests
     }
 
     [Fact]
-    public void UnparsableMinVersionFailsTheVersionCheck()
+    public void VersionAnswersThatDoNotParseFailTheVersionCheck()
     {
         using Player player = new Player();
         File.WriteAllText(player.Served + "/101/min_ver.txt", "abc");
         player.Serve(player.Port);
-        Assert.Contains(VersionServerFailed, player.Run());
+        string screen = player.Run();
+        Assert.Contains(VersionServerFailed, screen);
+        Directory.CreateDirectory(player.Patch);
+        File.WriteAllText(player.Patch + "build_config.txt", string.Format("version_url=http://127.0.0.1:{0}/101/android/Android\nversion_backup_url=http://127.0.0.1:{0}/101/android/Android\n", player.Port));
+        screen = player.Run();
+        Assert.Contains(VersionServerFailed, screen);
     }
 
     [Fact]

@@ -640,10 +640,10 @@ namespace PRIBETRO.Engine
 		{
 			if (!string.IsNullOrEmpty(versionInfo))
 			{
-				JsonData versionJsonData = JsonMapper.ToObject(versionInfo);
-				if (versionJsonData != null)
+				try
 				{
-					try
+					JsonData versionJsonData = JsonMapper.ToObject(versionInfo);
+					if (versionJsonData != null)
 					{
 						engineVersion = int.Parse(versionJsonData["min_ver"].ToString());
 						gameVersion = int.Parse(versionJsonData["max_ver"].ToString());
@@ -652,10 +652,10 @@ namespace PRIBETRO.Engine
 						patchVersion = 0;
 						return true;
 					}
-					catch (FormatException)
-					{
-						Debug.LogError("error parsing version info: " + versionInfo);
-					}
+				}
+				catch (Exception)
+				{
+					Debug.LogError("error parsing version info: " + versionInfo);
 				}
 			}
 			engineVersion = this.EngineVersion;
