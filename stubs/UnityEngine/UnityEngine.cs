@@ -84,11 +84,11 @@ namespace UnityEngine
         internal void DestroyTree()
         {
             destroyed = true;
-            ForTree(b =>
+            foreach (Component c in components)
             {
-                b.destroyed = true;
-                if (b.awake) b.Send("OnDestroy");
-            });
+                c.destroyed = true;
+                if (c is MonoBehaviour b && b.awake) b.Send("OnDestroy");
+            }
             foreach (Transform child in transform.children.ToArray())
                 child.gameObject.DestroyTree();
         }
