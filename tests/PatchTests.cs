@@ -80,8 +80,15 @@ public class PatchTests
     public void ChangedCodeBundleIsDownloadedThenAsksForARelaunch()
     {
         using Player player = new Player();
+        string code = player.Served + "/101/android/assets/res/code.bytes.bd";
         player.Serve(player.Port);
-        string screen = player.Run(Ok, Ok);
+        Func<string> serveThenOk(string text) => () =>
+        {
+            File.WriteAllText(code, text);
+            return "ok";
+        };
+        string screen = player.Run(serveThenOk("code 666\n"), serveThenOk("code 101\n"), Ok, Ok);
+        Assert.Contains(L("LaunchText15") + "\n[ok / cancel]\n", screen);
         Assert.EndsWith(L("LaunchText1") + "\n[ok / cancel]\nApplication.Quit\n", screen);
         Assert.Equal("code 101\n", File.ReadAllText(player.Patch + "assets/res/code.bytes.bd"));
         Assert.EndsWith(L("LaunchText21") + "\n", player.Run());

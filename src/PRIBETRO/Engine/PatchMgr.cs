@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Security.Cryptography;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using UnityEngine;
@@ -1271,8 +1272,8 @@ namespace PRIBETRO.Engine
 					this.m_Error = true;
 					yield break;
 				}
-				string checksum = codeInfo.checksum1;
-				if (checksum != codeInfo.checksum1)
+				string checksum = BitConverter.ToString(MD5.Create().ComputeHash(data)).Replace("-", string.Empty);
+				if (!checksum.Equals(codeInfo.checksum1, StringComparison.OrdinalIgnoreCase))
 				{
 					this.m_Error = true;
 					yield break;
