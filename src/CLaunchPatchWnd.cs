@@ -338,8 +338,10 @@ public class CLaunchPatchWnd : MonoBehaviour
 	    		Application.OpenURL(packageURL);
 	    		yield return null;
 	    		Application.Quit();
+	    		yield break;
 	    	}
     	}
+    	ShowMessageBox(LocalStringInternal.GetString("LaunchText10"), TryDownLoadNewVersion, Quit);
     }
     
     bool ParseNewVersionURL(string urlInfo, out string url)

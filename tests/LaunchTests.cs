@@ -157,8 +157,13 @@ public class LaunchTests
     {
         using Player player = new Player();
         File.WriteAllText(player.Served + "/101/min_ver.txt", "101");
+        File.Move(player.Served + "/packages/android.apk", player.Root + "/android.apk");
         player.Serve(player.BackupPort);
-        string screen = player.Run(Ok);
-        Assert.EndsWith(L("LaunchText10") + "\n[ok / cancel]\nApplication.OpenURL http://127.0.0.1:" + player.BackupPort + "/packages/android.apk\nApplication.Quit\n", screen);
+        string screen = player.Run(Ok, () =>
+        {
+            File.Move(player.Root + "/android.apk", player.Served + "/packages/android.apk");
+            return "ok";
+        });
+        Assert.EndsWith(L("LaunchText10") + "\n[ok / cancel]\n" + L("LaunchText10") + "\n[ok / cancel]\nApplication.OpenURL http://127.0.0.1:" + player.BackupPort + "/packages/android.apk\nApplication.Quit\n", screen);
     }
 }
