@@ -60,14 +60,14 @@ public class CLaunchPatchWnd : MonoBehaviour
         m_MessageBox.gameObject.SetActive(false);
     }
 
-    public void Init(Font m_Font)
+    public void Init(Font font)
     {
-        if (m_Font != null)
+        if (font != null)
         {
-            m_PatchMessageText.font = m_Font;
+            m_PatchMessageText.font = font;
 
-            m_MessageBox.Init(m_Font);
-            m_ProgressBar.Init(m_Font);
+            m_MessageBox.Init(font);
+            m_ProgressBar.Init(font);
         }
         m_PatchMessageText.text = string.Empty;
     }

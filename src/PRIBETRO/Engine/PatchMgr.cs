@@ -268,10 +268,10 @@ namespace PRIBETRO.Engine
 
 		public EnumFilePatchStatus GetFilePatchStatus(string path)
 		{
-			bool flag;
-			if (this.m_PatchedDict.TryGetValue(path, out flag))
+			bool deleted;
+			if (this.m_PatchedDict.TryGetValue(path, out deleted))
 			{
-				if (flag)
+				if (deleted)
 				{
 					return EnumFilePatchStatus.Deleted;
 				}
@@ -1082,19 +1082,19 @@ namespace PRIBETRO.Engine
 			{
 				merged.Add(current.Key, current.Value);
 			}
-			foreach (KeyValuePair<string, CheckSumData> current2 in patchInfo)
+			foreach (KeyValuePair<string, CheckSumData> current in patchInfo)
 			{
-				if (current2.Value.IsDeleted)
+				if (current.Value.IsDeleted)
 				{
-					merged.Remove(current2.Key);
+					merged.Remove(current.Key);
 				}
-				else if (merged.ContainsKey(current2.Key))
+				else if (merged.ContainsKey(current.Key))
 				{
-					merged[current2.Key] = current2.Value;
+					merged[current.Key] = current.Value;
 				}
 				else
 				{
-					merged.Add(current2.Key, current2.Value);
+					merged.Add(current.Key, current.Value);
 				}
 			}
 			return merged;
@@ -1137,11 +1137,11 @@ namespace PRIBETRO.Engine
 					}
 				}
 			}
-            foreach (KeyValuePair<string, CheckSumData> current2 in localChecksums)
+            foreach (KeyValuePair<string, CheckSumData> current in localChecksums)
 			{
-				if (!remoteChecksums.ContainsKey(current2.Key))
+				if (!remoteChecksums.ContainsKey(current.Key))
 				{
-					string filename = this.LOCAL_PATCH_DIR + current2.Key;
+					string filename = this.LOCAL_PATCH_DIR + current.Key;
 					if (this.IsInPatchDir(filename) && File.Exists(filename))
 					{
 						File.Delete(filename);
@@ -1369,11 +1369,11 @@ namespace PRIBETRO.Engine
 					}
 				}
 			}
-			foreach (KeyValuePair<string, CheckSumData> current2 in oldInfo)
+			foreach (KeyValuePair<string, CheckSumData> current in oldInfo)
 			{
-				if (!newInfo.ContainsKey(current2.Key))
+				if (!newInfo.ContainsKey(current.Key))
 				{
-					CheckSumData data = new CheckSumData(current2.Key, -1, string.Empty, string.Empty, -1, -1);
+					CheckSumData data = new CheckSumData(current.Key, -1, string.Empty, string.Empty, -1, -1);
 					finalPatchList.Add(data);
 				}
 			}
