@@ -14,7 +14,6 @@ public class CResourceCheckSumData : ScriptableObject
     }
     public void AddNewData(string name, int size, string checksum1, string checksum2, int version, int patchVersion)
     {
-        var tempData = new CheckSumData(name, size, checksum1, checksum2, version, patchVersion);
-        GlobalData.Add(tempData);
+        GlobalData.Add(new CheckSumData(name, size, checksum1, checksum2, version, patchVersion));
     }
 }

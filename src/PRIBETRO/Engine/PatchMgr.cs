@@ -200,7 +200,7 @@ namespace PRIBETRO.Engine
 		{
 			get
 			{
-				return Math.Min(this.m_DownloadedSize + ((this.m_WWW == null) ? 0 : ((int)((float)this.m_CurrentDownloadSize * this.m_WWW.progress))), this.m_NeedDownloadTotalSize);
+				return Math.Min(this.m_DownloadedSize + ((this.m_WWW == null) ? 0 : ((int)(this.m_CurrentDownloadSize * this.m_WWW.progress))), this.m_NeedDownloadTotalSize);
 			}
 		}
 
@@ -486,8 +486,7 @@ namespace PRIBETRO.Engine
 			this.HasExtratoringDetailNum = 0;
 			using (ZipInputStream s = new ZipInputStream(File.Open(inputPath, FileMode.Open, FileAccess.Read, FileShare.Read)))
 			{
-				ZipEntry theEntry;
-				while ((theEntry = s.GetNextEntry()) != null)
+				while (s.GetNextEntry() != null)
 				{
 					this.ExtratoringDetailNum++;
 				}
@@ -584,15 +583,12 @@ namespace PRIBETRO.Engine
 
 		public static string GetChannel()
 		{
-			string result = string.Empty;
-			result = "android";
-			return result;
+			return "android";
 		}
 
 		public static string GetPlatform()
 		{
-			string result = "platform";
-			return result;
+			return "platform";
 		}
 
 		private string GetRandomURLParam()
@@ -608,8 +604,7 @@ namespace PRIBETRO.Engine
 
 		private string _GetRemoteVersionURL(string baseURL)
 		{
-			string result = baseURL;
-			return result;
+			return baseURL;
 		}
 
 		public string GetRemoteVersionURL(bool backup)
@@ -1104,7 +1099,6 @@ namespace PRIBETRO.Engine
 		{
 			Dictionary<string, CheckSumData> localChecksums = this.MergeChecksumInfo(this.m_LocalChecksumInfo, this.m_LocalPatchedChecksumInfo);
 			Dictionary<string, CheckSumData> remoteChecksums = this.MergeChecksumInfo(this.m_RemoteChecksumInfo, this.m_RemotePatchedChecksumInfo);
-			Dictionary<string, int> needDownloadFile2PackageInfo = new Dictionary<string, int>();
 			Dictionary<string, CheckSumData> needDownloadPackage2FileInfo = new Dictionary<string, CheckSumData>();
 			Dictionary<string, int> needDownloadPackageSize = new Dictionary<string, int>();
 
@@ -1579,10 +1573,9 @@ namespace PRIBETRO.Engine
 			});
 			if (lines != null)
 			{
-				string[] array = lines;
-				for (int i = 0; i < array.Length; i++)
+				for (int i = 0; i < lines.Length; i++)
 				{
-					string line = array[i];
+					string line = lines[i];
 					string t = line.Trim();
 					if (t.Length > 0)
 					{
